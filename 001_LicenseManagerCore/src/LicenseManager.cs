@@ -60,7 +60,7 @@ public sealed class LicenseManager : ILicenseManager
             // A single-hardware license binds to the first hardware id that activates it; an
             // existing binding is never overwritten here.
             if (!string.IsNullOrEmpty(request.HardwareId)
-                && license.LicenseType == LicenseType.SingleHardware
+                && license.LicenseType == LicenseType.NodeLocked
                 && string.IsNullOrEmpty(license.HardwareId))
             {
                 license.HardwareId = request.HardwareId;
@@ -75,8 +75,8 @@ public sealed class LicenseManager : ILicenseManager
                 license.ActivatedUsers.Add(request.UserAccount);
             }
 
-            // Only Unknown is promoted to Active; other statuses are left as they are.
-            if (license.Status == LicenseStatus.Unknown)
+            // Only NotActivated is promoted to Active; other statuses are left as they are.
+            if (license.Status == LicenseStatus.NotActivated)
                 license.Status = LicenseStatus.Active;
 
             // Keeps the first activation time across later activations.
@@ -128,7 +128,7 @@ public sealed class LicenseManager : ILicenseManager
             // hardware id can release a bound single-hardware license.
             if (!string.IsNullOrEmpty(request.HardwareId)
                 && !string.IsNullOrEmpty(license.HardwareId)
-                && license.LicenseType == LicenseType.SingleHardware
+                && license.LicenseType == LicenseType.NodeLocked
                 && !string.Equals(license.HardwareId, request.HardwareId, StringComparison.OrdinalIgnoreCase))
             {
                 return new DeactivationResult(false, "HARDWARE_MISMATCH", "Hardware id does not match the activation binding.");
@@ -150,7 +150,7 @@ public sealed class LicenseManager : ILicenseManager
                 license.Status = LicenseStatus.Inactive;
 
             // Clearing the binding lets the next activation bind a different device.
-            if (license.LicenseType == LicenseType.SingleHardware && !string.IsNullOrEmpty(license.HardwareId))
+            if (license.LicenseType == LicenseType.NodeLocked && !string.IsNullOrEmpty(license.HardwareId))
                 license.HardwareId = null;
 
             // Unbind a tracked user account on deactivation.
@@ -246,12 +246,12 @@ public sealed class LicenseManager : ILicenseManager
         if (request.SignedLicense is not null)
         {
             var validation = await _generator.ValidateAsync(request.SignedLicense, new ValidationContext(
-                licenseKey: license.LicenseKey,
-                hardwareId: request.HardwareId ?? string.Empty,
-                hostname: request.Hostname,
-                osVersion: request.OsVersion,
-                sdkVersion: request.SdkVersion,
-                metadata: new Dictionary<string, object>()), ct);
+                ActivationKey: license.LicenseKey,
+                HardwareId: request.HardwareId ?? string.Empty,
+                Hostname: request.Hostname,
+                OsVersion: request.OsVersion,
+                SdkVersion: request.SdkVersion,
+                Environment: new Dictionary<string, object?>()), ct);
             if (validation is LicenseValidationResult.Invalid inv)
                 return new VerificationResult(false, null, inv.Error.Code, inv.Error.Message);
             signed = request.SignedLicense;
@@ -271,7 +271,7 @@ public sealed class LicenseManager : ILicenseManager
 
         // An active single-hardware license already bound to this same hardware id is verified and
         // resumed rather than activated again, so CurrentActivations is not incremented.
-        if (license.LicenseType == LicenseType.SingleHardware
+        if (license.LicenseType == LicenseType.NodeLocked
             && license.Status == LicenseStatus.Active
             && !string.IsNullOrEmpty(license.HardwareId)
             && !string.IsNullOrEmpty(request.HardwareId)
@@ -287,7 +287,7 @@ public sealed class LicenseManager : ILicenseManager
                 request.OsVersion,
                 UserAccount: request.UserAccount), ct);
             return verify.Success
-                ? new CheckoutResult(true, false, Resumed: true, verify.SignedLicense)
+                ? new CheckoutResult(true, false, AlreadyActive: true, verify.SignedLicense)
                 : new CheckoutResult(false, false, false, null, verify.FailureCode, verify.FailureMessage);
         }
 
@@ -310,11 +310,11 @@ public sealed class LicenseManager : ILicenseManager
     private static LicenseContext BuildLicenseContext(Models.License license)
     {
         var ctx = new LicenseContext(
-            licenseKey: license.LicenseKey,
-            productCode: license.ProductCode,
-            hardwareId: license.HardwareId,
-            issuedAt: DateTimeOffset.UtcNow,
-            metadata: BuildMetadata(license))
+            LicenseKey: license.LicenseKey,
+            ProductCode: license.ProductCode,
+            HardwareId: license.HardwareId,
+            Now: DateTimeOffset.UtcNow,
+            Metadata: BuildMetadata(license))
         {
             LicenseType = license.LicenseType.ToString(),
             ExpiresAt = license.ExpirationDate.HasValue

@@ -5,7 +5,7 @@ using LicenseManager.Core.Models;
 
 namespace LicenseManager.Core.Validation;
 
-/// <summary>硬件绑定校验。Standard 用绑定 HardwareId；其他类型用 AllowedHardwareIds。</summary>
+/// <summary>硬件绑定校验。NodeLocked 用绑定 HardwareId；其他类型用 AllowedHardwareIds。</summary>
 public sealed class HardwareValidationRule : IValidationRule
 {
     public string Name => "Hardware";
@@ -21,9 +21,9 @@ public sealed class HardwareValidationRule : IValidationRule
             return;
         }
 
-        // A Standard licence ignores AllowedHardwareIds, and an unbound Standard licence accepts
+        // A NodeLocked licence ignores AllowedHardwareIds, and an unbound NodeLocked licence accepts
         // any machine.
-        if (license.LicenseType == LicenseType.Standard)
+        if (license.LicenseType == LicenseType.NodeLocked)
         {
             if (string.IsNullOrEmpty(license.HardwareId))
             {
@@ -39,7 +39,7 @@ public sealed class HardwareValidationRule : IValidationRule
             return;
         }
 
-        // An empty allowed list means no restriction for non-Standard types.
+        // An empty allowed list means no restriction for non-NodeLocked types.
         if (license.AllowedHardwareIds.Count > 0 &&
             !license.AllowedHardwareIds.Contains(context.HardwareId!, StringComparer.OrdinalIgnoreCase))
         {

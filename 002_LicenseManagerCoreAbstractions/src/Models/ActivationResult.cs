@@ -8,5 +8,5 @@ namespace LicenseManager.Core.Abstractions.Models;
 public sealed record ActivationResult(
     bool Success,
     SignedLicense? SignedLicense,
-    string? FailureCode,
-    string? FailureMessage);
+    string? FailureCode = null,
+    string? FailureMessage = null);

@@ -9,8 +9,8 @@ public sealed record CheckoutResult(
     bool Activated,
     bool AlreadyActive,
     SignedLicense? SignedLicense,
-    string? FailureCode,
-    string? FailureMessage)
+    string? FailureCode = null,
+    string? FailureMessage = null)
 {
     /// <summary>
     /// Every flag false and no licence, so only the code and message carry information.

@@ -5,5 +5,5 @@ namespace LicenseManager.Core.Abstractions.Models;
 /// </summary>
 public sealed record DeactivationResult(
     bool Success,
-    string? FailureCode,
-    string? FailureMessage);
+    string? FailureCode = null,
+    string? FailureMessage = null);

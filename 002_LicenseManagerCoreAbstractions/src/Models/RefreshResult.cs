@@ -6,5 +6,5 @@ namespace LicenseManager.Core.Abstractions.Models;
 public sealed record RefreshResult(
     bool Success,
     SignedLicense? SignedLicense,
-    string? FailureCode,
-    string? FailureMessage);
+    string? FailureCode = null,
+    string? FailureMessage = null);

@@ -7,5 +7,5 @@ namespace LicenseManager.Core.Abstractions.Models;
 public sealed record VerificationResult(
     bool Success,
     SignedLicense? SignedLicense,
-    string? FailureCode,
-    string? FailureMessage);
+    string? FailureCode = null,
+    string? FailureMessage = null);

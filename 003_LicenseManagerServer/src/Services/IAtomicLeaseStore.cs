@@ -5,11 +5,11 @@ namespace LicenseManager.Server.Services;
 /// <summary>Атомарные операции пула мест плавающих лицензий.</summary>
 public interface IAtomicLeaseStore : ILeaseStore
 {
-    (LeaseOperationStatus status, LeaseRecord? lease) TryCheckout(
+    (LeaseOperationStatus Status, LeaseRecord? Lease) TryCheckout(
         string productId,
         string hardwareId,
         int durationSeconds,
         int maxSeats);
 
-    (LeaseOperationStatus status, LeaseRecord? lease) TryHeartbeat(string leaseToken, int durationSeconds);
+    (LeaseOperationStatus Status, LeaseRecord? Lease) TryHeartbeat(string leaseToken, int durationSeconds);
 }

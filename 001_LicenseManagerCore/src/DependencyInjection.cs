@@ -1,7 +1,9 @@
 using LicenseManager.Core.Abstractions;
 using LicenseManager.Core.Utils;
 using LicenseManager.Core.Security;
+using LicenseManager.Core.Stores;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace LicenseManager.Core;
 
@@ -30,6 +32,8 @@ public static class DependencyInjection
         services.AddSingleton<FeatureManager>();
         services.AddSingleton<IFeatureManager>(sp => sp.GetRequiredService<FeatureManager>());
         services.AddSingleton<IHardwareIdProvider, HardwareUtils>();
+        // The default store; a caller's own ILicenseStore registration stays in force.
+        services.TryAddSingleton<ILicenseStore, InMemoryLicenseStore>();
 
         return services;
     }

@@ -144,7 +144,7 @@ public sealed class LeaseServerTests
     }
 
     [Fact]
-    public async Task StorageProvider_PicksTheStoreAndRefusesAnUnknownName()
+    public void StorageProvider_PicksTheStoreAndRefusesAnUnknownName()
     {
         using (var memory = Server())
             Assert.IsType<InMemoryLeaseStore>(memory.Services.GetRequiredService<ILeaseStore>());

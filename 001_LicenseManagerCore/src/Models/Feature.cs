@@ -40,6 +40,8 @@ public sealed class Feature
     /// </summary>
     public T GetValue<T>() => Value is T typedValue ? typedValue : default!;
 
+    internal Feature Clone() => (Feature)MemberwiseClone();
+
     /// <summary>消费容量（正数消费，负数可单调回滚）。超过配额抛出异常。</summary>
     public void Consume(decimal delta)
     {

@@ -48,9 +48,9 @@ public sealed class License
         // MemberwiseClone copies every field, so each collection and the byte array is replaced
         // below; otherwise edits on the clone would change the original.
         var clone = (License)MemberwiseClone();
-        // Feature values and Metadata objects are still shared with the original; only the
-        // dictionaries are new.
-        clone.Features              = new Dictionary<string, Feature>(Features);
+        // Features are copied one by one, so consuming on the clone leaves the original as it was;
+        // Metadata objects are still shared with the original.
+        clone.Features              = Features.ToDictionary(kv => kv.Key, kv => kv.Value.Clone(), Features.Comparer);
         clone.Metadata              = new Dictionary<string, object>(Metadata);
         clone.AllowedHardwareIds    = new List<string>(AllowedHardwareIds);
         clone.Notes                 = new Dictionary<string, string>(Notes);

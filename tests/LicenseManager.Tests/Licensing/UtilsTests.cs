@@ -56,7 +56,7 @@ public sealed class UtilsTests
     [Fact]
     public async Task LicenseBuilderAndStore_KeepCopiesAndRefuseStaleSaves()
     {
-        var builder = new LicenseBuilder().WithProduct("cad").AsTrial(TimeSpan.FromDays(14));
+        var builder = new LicenseBuilder().WithProduct("cad").AsTrial(TimeSpan.FromDays(14)).WithFeature(new Feature { Code = "exports" });
         var license = builder.Build();
         builder.WithProduct("cam");
         Assert.Equal(("cad", LicenseType.Trial, true), (license.ProductCode, license.LicenseType, license.IsTrial));
@@ -68,7 +68,9 @@ public sealed class UtilsTests
         var first = (await store.FindByKeyAsync(license.LicenseKey))!;
         var second = (await store.FindByKeyAsync(license.LicenseKey.ToLowerInvariant()))!;
         await store.SaveAsync(first);
+        second.Features["exports"].Consume(5);
         await Assert.ThrowsAsync<LicenseConcurrencyException>(() => store.SaveAsync(second));
+        Assert.Equal(0, (await store.FindByKeyAsync(license.LicenseKey))!.Features["exports"].CurrentConsumption);
         await store.DeleteAsync(license.LicenseKey);
         Assert.Null(await store.FindByKeyAsync(license.LicenseKey));
     }

@@ -75,8 +75,9 @@ public sealed class LicenseManager : ILicenseManager
                 license.ActivatedUsers.Add(request.UserAccount);
             }
 
-            // Only NotActivated is promoted to Active; other statuses are left as they are.
-            if (license.Status == LicenseStatus.NotActivated)
+            // NotActivated, and Inactive after the last deactivation, are promoted to Active; other
+            // statuses are left as they are.
+            if (license.Status is LicenseStatus.NotActivated or LicenseStatus.Inactive)
                 license.Status = LicenseStatus.Active;
 
             // Keeps the first activation time across later activations.

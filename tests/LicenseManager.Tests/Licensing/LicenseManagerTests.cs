@@ -61,6 +61,7 @@ public sealed class LicenseManagerTests
         Assert.Equal((LicenseStatus.Inactive, null, 0), (stored.Status, stored.HardwareId, stored.CurrentActivations));
         Assert.Equal("NOT_ACTIVATED", (await Manager.DeactivateAsync(new DeactivationRequest(key, "hw-1"))).FailureCode);
         Assert.True((await Activate(key, "hw-2")).Success);
+        Assert.True((await Manager.ActivateOrVerifyAsync(new ActivationRequest(key, "hw-2", "host", "linux", "1.0", "127.0.0.1"))).AlreadyActive);
     }
 
     [Fact]

@@ -80,6 +80,20 @@ public sealed class LicenseGenerator : ILicenseGenerator
                 return Task.FromResult<LicenseValidationResult>(new LicenseValidationResult.Invalid(error));
             }
 
+            // A licence issued for another key, or bound to another machine than the one given, is
+            // refused; an unbound licence or an empty hardware id skips the machine check.
+            var mismatch = !string.Equals(payload.LicenseKey, context.ActivationKey, StringComparison.OrdinalIgnoreCase)
+                ? "LICENSE_KEY_MISMATCH"
+                : !string.IsNullOrEmpty(payload.HardwareId) && !string.IsNullOrEmpty(context.HardwareId)
+                  && !string.Equals(payload.HardwareId, context.HardwareId, StringComparison.OrdinalIgnoreCase)
+                    ? "HARDWARE_MISMATCH"
+                    : null;
+            if (mismatch is not null)
+            {
+                var error = new ValidationError(mismatch, "License was not issued for this key and hardware.");
+                return Task.FromResult<LicenseValidationResult>(new LicenseValidationResult.Invalid(error));
+            }
+
             return Task.FromResult<LicenseValidationResult>(new LicenseValidationResult.Valid(payload));
         }
         catch (Exception ex)

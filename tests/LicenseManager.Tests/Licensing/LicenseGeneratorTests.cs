@@ -34,6 +34,7 @@ public sealed class LicenseGeneratorTests
         Assert.Equal((1, 2), (before.KeyVersion, after.KeyVersion));
         Assert.Null(await Error(restarted, before));
         Assert.Null(await Error(restarted, after));
+        Assert.Equal("HARDWARE_MISMATCH", (await restarted.ValidateAsync(after, Client with { HardwareId = "hw-2" }) as LicenseValidationResult.Invalid)?.Error.Code);
         Assert.Equal("KEY_VERSION_UNKNOWN", await Error(restarted, before with { KeyVersion = 9 }));
         Assert.Equal("LICENSE_EXPIRED", await Error(restarted, await restarted.GenerateAsync(Context(DateTimeOffset.UtcNow.AddMinutes(-1)))));
 

@@ -96,6 +96,7 @@ public sealed class LicenseManagerTests
         var altered = signed with { Payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(json)) };
         Assert.Equal("SIGNATURE_INVALID", (await Verify(key, "hw-1", altered)).FailureCode);
         Assert.Equal("HARDWARE_MISMATCH", (await Verify(key, "hw-2")).FailureCode);
+        Assert.Equal("LICENSE_KEY_MISMATCH", (await Verify(await Save(), "hw-1", signed)).FailureCode);
     }
 
     [Theory]

@@ -141,13 +141,11 @@ public sealed class LeasesController : ControllerBase
         var active = _leaseService.ListActive();
         var usage = _leaseService.GetProductSeatUsage();
 
-        // The tuple maps Item1 to productId, Item2 to used and Item3 to maxSeats; the order
-        // differs from the output fields, so keep it when changing GetProductSeatUsage.
         return Ok(new
         {
             maxSeats = _leaseService.MaxSeats,
             activeCount = active.Count,
-            products = usage.Select(u => new { productId = u.Item1, maxSeats = u.Item3, used = u.Item2 }),
+            products = usage.Select(u => new { productId = u.ProductId, maxSeats = u.MaxSeats, used = u.CurrentUsed }),
             leases = active.Select(l => new
             {
                 productId = l.ProductId,

@@ -43,21 +43,21 @@ public class Program
         // 选租约存储后端（FloatingLicensing:StorageProvider）
         builder.Services.AddSingleton<ILeaseStore>(sp =>
         {
-            var o = sp.GetRequiredService<FloatingLicensingOptions>();
+            var options = sp.GetRequiredService<FloatingLicensingOptions>();
             var loggerFactory = sp.GetRequiredService<ILoggerFactory>();
             // Provider matching ignores case ("SQLite" works); any other value fails at first
             // resolution instead of silently falling back.
-            return o.StorageProvider.ToLowerInvariant() switch
+            return options.StorageProvider.ToLowerInvariant() switch
             {
-                "sqlite" => new SqliteLeaseStore(o.StoragePath,
+                "sqlite" => new SqliteLeaseStore(options.StoragePath,
                     loggerFactory.CreateLogger<SqliteLeaseStore>()),
                 "redis" => new RedisLeaseStore(
-                    o.RedisConnectionString ?? throw new InvalidOperationException(
+                    options.RedisConnectionString ?? throw new InvalidOperationException(
                         "FloatingLicensing:RedisConnectionString 未配置（StorageProvider = redis 时必填）"),
                     loggerFactory.CreateLogger<RedisLeaseStore>()),
                 "memory" => new InMemoryLeaseStore(),
                 _ => throw new InvalidOperationException(
-                    $"未知的 FloatingLicensing:StorageProvider '{o.StorageProvider}'，可选值：sqlite / redis / memory"),
+                    $"未知的 FloatingLicensing:StorageProvider '{options.StorageProvider}'，可选值：sqlite / redis / memory"),
             };
         });
 

@@ -32,8 +32,8 @@ public sealed class UserLockValidationRule : IValidationRule
         var users = license.ActivatedUsers ?? new List<string>();
         // A user already in the list is always let back in, even when the list is full. Only new
         // users are counted against the cap.
-        var partyMatch = users.Contains(context.UserAccount ?? string.Empty, StringComparer.OrdinalIgnoreCase);
-        if (!partyMatch && users.Count >= license.MaxUsersPerDevice)
+        var isKnownUser = users.Contains(context.UserAccount ?? string.Empty, StringComparer.OrdinalIgnoreCase);
+        if (!isKnownUser && users.Count >= license.MaxUsersPerDevice)
         {
             throw new LicenseInvalidOperationException($"License '{license.LicenseKey}' reached max users per device ({license.MaxUsersPerDevice}).");
         }

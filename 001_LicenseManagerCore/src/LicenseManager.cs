@@ -310,7 +310,7 @@ public sealed class LicenseManager : ILicenseManager
 
     private static LicenseContext BuildLicenseContext(Models.License license)
     {
-        var ctx = new LicenseContext(
+        return new LicenseContext(
             LicenseKey: license.LicenseKey,
             ProductCode: license.ProductCode,
             HardwareId: license.HardwareId,
@@ -335,7 +335,6 @@ public sealed class LicenseManager : ILicenseManager
                         ? new DateTimeOffset(kv.Value.ExpirationDate.Value, TimeSpan.Zero)
                         : null))
         };
-        return ctx;
     }
 
     private static IReadOnlyDictionary<string, object> BuildMetadata(Models.License license)

@@ -1,3 +1,5 @@
+using LicenseManager.Server.Models;
+
 namespace LicenseManager.Server.Services;
 
 public interface ILeaseStore : IDisposable
@@ -7,9 +9,9 @@ public interface ILeaseStore : IDisposable
     /// <summary>
     /// The current time is passed in so the store decides expiry against the caller's clock.
     /// </summary>
-    IReadOnlyList<LicenseManager.Server.Models.LeaseRecord> LoadActive(DateTimeOffset now);
+    IReadOnlyList<LeaseRecord> LoadActive(DateTimeOffset now);
 
-    void Upsert(LicenseManager.Server.Models.LeaseRecord lease);
+    void Upsert(LeaseRecord lease);
 
     void Delete(string leaseToken);
 

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 namespace LicenseManager.Server.Middleware;
 
 /// <summary>
-/// 浮动租约端点 API Key 门禁 —— 服务端安全 P0。
+/// 浮动租约端点 API Key 门禁 —— 服务端安全。
 /// 此前 /api/v1/leases/checkout 等端点完全匿名,ProductId 可枚举、
 /// HardwareId 纯客户端生成,任何人可刷爆水位 / 挤掉合法用户。
 ///
@@ -22,7 +22,7 @@ namespace LicenseManager.Server.Middleware;
 /// 网络侧抓包同样可见 —— 仅能拦住匿名滥用与跨部署调用,拦不住逆向拿 key
 /// 后自建客户端。
 ///
-/// 注意:此中间件为 P0 临时补丁,给现有未鉴权调用方(GUI / 已集成项目)留一次
+/// 注意:此中间件为临时补丁,给现有未鉴权调用方(GUI / 已集成项目)留一次
 /// 主版本升级时点。
 /// </summary>
 public sealed class ApiKeyMiddleware

@@ -3,7 +3,7 @@ using System;
 namespace LicenseManager.Server.Models;
 
 /// <summary>
-/// 浮动租约记录(v3.2):服务端权威的席位账本。
+/// 浮动租约记录:服务端权威的席位账本。
 /// - ProductId/HardwareId 构成"一台机器占一个席位"的幂等键
 /// - Token 由服务端生成、并通过 /leases/checkout 下发给客户端持久化
 /// - 持久化(SQLite 或 Redis)存这份记录,重启能复活

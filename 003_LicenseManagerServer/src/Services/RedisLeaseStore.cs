@@ -9,7 +9,7 @@ using StackExchange.Redis;
 namespace LicenseManager.Server.Services;
 
 /// <summary>
-/// v3.2:多实例安全的 Redis 租约存储。关键不变量:
+/// 多实例安全的 Redis 租约存储。关键不变量:
 ///   席位计数强一致 —— 签出的席位判定在 Redis 脚本里做到"判定+写入"原子,
 ///   任意个实例并发签出,都不可能超卖。
 ///
@@ -18,8 +18,8 @@ namespace LicenseManager.Server.Services;
 ///   lm:floating:hw:{product}:{hw}     → token(同一机器幂等键,值即 token)
 ///   lm:floating:seats:{product}       → 活跃 token 集合(席位计数)
 ///
-/// 引入原因:v3.1 的 SqliteLeaseStore + 进程内缓存在多实例下计数各自为政;
-/// 方案 B 把它作为逃生口保留,生产多实例走本类。
+/// 引入原因:SqliteLeaseStore + 进程内缓存在多实例下计数各自为政;
+/// 它作为逃生口保留,生产多实例走本类。
 /// 配置:FloatingLicensing:RedisConnectionString(StackExchange.Redis 连接串,
 /// 例如 "redis:6379,abortConnect=false")。
 /// </summary>
@@ -33,7 +33,7 @@ public sealed class RedisLeaseStore : IAtomicLeaseStore, IDisposable
         new JsonSerializerOptions(JsonSerializerDefaults.Web);
 
     // 签出原子脚本(EVAL,单脚本在 Redis 单线程里串行执行 → 判定+写入不可分割)。
-    // 逻辑与 MemoryLeaseStore.ProcessCheckout 一致:
+    // 逻辑与 LeaseService.Checkout 的单机路径一致:
     //   1. 同机已有活跃租约(幂等键 PEXPIRE 仍在)→ 沿用 token、延长 TTL
     //   2. 先惰性清理陈旧成员(lease 键已过期被回收但成员残留),再判 SCARD < maxSeats
     //   3. 写入 lease / hw / 成员,带 PX(ms)TTL

@@ -13,7 +13,7 @@ public interface ILicenseGenerator
     /// </summary>
     Task<LicenseValidationResult> ValidateAsync(SignedLicense signedLicense, ValidationContext context, CancellationToken ct = default);
     /// <summary>
-    /// Returns an integer count as the outcome of rotation under the given policy.
+    /// Returns the key version that is active after the rotation.
     /// </summary>
     Task<int> RotateSystemKeyAsync(RotationPolicy policy, CancellationToken ct = default);
 }

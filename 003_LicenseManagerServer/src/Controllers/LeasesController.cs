@@ -133,7 +133,7 @@ public sealed class LeasesController : ControllerBase
         });
     }
 
-    /// <summary>Операционный статус: активные лиcензии и занятость мест по продуктам.</summary>
+    /// <summary>Операционный статус: активные лицензии и занятость мест по продуктам.</summary>
     [HttpGet]
     [ProducesResponseType(typeof(object), StatusCodes.Status200OK)]
     public IActionResult GetStatus()
